@@ -1,0 +1,13 @@
+/// <summary>
+/// Ausrichtung.
+/// </summary>
+public enum DORRATECOrientation {
+	/// <summary>
+	/// Horizontal.
+	/// </summary>
+	Horizontal,
+	/// <summary>
+	/// Vertikal.
+	/// </summary>
+	Vertical,
+}

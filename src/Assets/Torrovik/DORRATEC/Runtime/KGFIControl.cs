@@ -1,0 +1,5 @@
+public interface KGFIControl {
+	void Render();
+	string GetName();
+	bool IsVisible();
+}

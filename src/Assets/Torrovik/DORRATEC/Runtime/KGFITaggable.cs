@@ -1,0 +1,6 @@
+/// <summary>
+/// Tags verwalten.
+/// </summary>
+public interface KGFITaggable {
+	string[] GetTags();
+}

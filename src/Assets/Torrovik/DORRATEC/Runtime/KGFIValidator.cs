@@ -1,0 +1,6 @@
+/// <summary>
+/// Nachrichten holen.
+/// </summary>
+public interface KGFIValidator {
+	DORRATECMessageList Validate();
+}

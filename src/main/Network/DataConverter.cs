@@ -1,0 +1,162 @@
+using System ;
+using System.Collections.Generic ;
+using System.Net ;
+
+namespace DORRATEC.Network{
+
+public class NetworkDataConverter : DataConverter{
+	private byte[] itsDataArr;
+	private List<byte> itsData;
+	private int itsIndex;
+
+	public override void Add(bool theBool){
+		if (theBool == true){
+			itsData.Add(1);
+		} else {
+			itsData.Add(0);
+		}
+	}
+
+	public override void Add(byte theNumber){
+		itsData.Add(theNumber);
+	}
+
+	public override void Add(byte[] theData){
+		Add(theData.Length);
+		itsData.AddRange(theData);
+	}
+
+	public override void Add(Int16 theNumber){
+		itsData.AddRange(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(theNumber)));
+	}
+
+	public override void Add(Int32 theNumber){
+		itsData.AddRange(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(theNumber)));
+	}
+
+	public override void Add(Int64 theNumber){
+		itsData.AddRange(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(theNumber)));
+	}
+
+	public override void Add(Double theNumber){
+		itsData.AddRange(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(BitConverter.DoubleToInt64Bits(theNumber))));
+	}
+
+	public override void Add(float theNumber){
+		itsData.AddRange(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(BitConverter.DoubleToInt64Bits(theNumber))));
+	}
+
+	public override void Add(string theString){
+		if (theString.Length > (1024 * 1024 * 1024 - 1)){
+			theString = theString.Substring(0, (1024 * 1024 * 1024 - 1));
+		}
+		byte[] vStringBytes = System.Text.Encoding.BigEndianUnicode.GetBytes(theString);
+		Add(vStringBytes.Length);
+		itsData.AddRange(vStringBytes);
+	}
+
+	public override void Add(IPAddress theAddress){
+		itsData.AddRange(theAddress.GetAddressBytes());
+	}
+
+	public override void ResetToStart(){
+		itsIndex = 0;
+		itsData.Clear();
+	}
+
+	public override bool ReadBool(){
+		byte vByte = itsData[itsIndex];
+		itsIndex++;
+		if (vByte == 0){
+			return false;
+		} else {
+			return true;
+		}
+	}
+
+	public override byte ReadByte(){
+		byte vByte = itsData[itsIndex];
+		itsIndex++;
+		return vByte;
+	}
+
+	public override byte[] ReadData(){
+		int vLength = ReadInt();
+		byte[] vArr = new byte[vLength];
+		itsData.CopyTo(itsIndex, vArr, 0, vLength);
+		itsIndex += vLength;
+		return vArr;
+	}
+
+	public override int ReadInt(){
+		int vInt = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(itsDataArr, (Int32)itsIndex));
+		itsIndex += 4;
+		return vInt;
+	}
+
+	public override long ReadLong(){
+		long vLong = IPAddress.NetworkToHostOrder(BitConverter.ToInt64(itsDataArr, (Int32)itsIndex));
+		itsIndex += 8;
+		return vLong;
+	}
+
+	public override string ReadString(){
+		int vLength = ReadInt();
+		string vString = System.Text.Encoding.BigEndianUnicode.GetString(itsDataArr, itsIndex, vLength);
+		itsIndex += vLength;
+		return vString;
+	}
+
+	public override float ReadFloat(){
+		double vFloat = BitConverter.Int64BitsToDouble(IPAddress.NetworkToHostOrder(BitConverter.ToInt64(itsDataArr, (Int32)itsIndex)));
+		itsIndex += 8;
+		return (float)vFloat;
+	}
+
+	public override double ReadDouble(){
+		double vDouble = BitConverter.Int64BitsToDouble(IPAddress.NetworkToHostOrder(BitConverter.ToInt64(itsDataArr, (Int32)itsIndex)));
+		itsIndex += 8;
+		return vDouble;
+	}
+
+	public override IPAddress ReadIPAddress4(){
+		IPAddress vAddress = new IPAddress(new byte[]{itsData[itsIndex], itsData[itsIndex + 1], itsData[itsIndex + 2], itsData[itsIndex + 3]});
+		itsIndex += 4;
+		return vAddress;
+	}
+
+	public override IPAddress ReadIPAddress6(){
+		IPAddress vAddress = new IPAddress(new byte[]{
+			itsData[itsIndex], itsData[itsIndex + 1], itsData[itsIndex + 2], itsData[itsIndex + 3],
+			itsData[itsIndex + 4], itsData[itsIndex + 5], itsData[itsIndex + 6], itsData[itsIndex + 7],
+			itsData[itsIndex + 8], itsData[itsIndex + 9], itsData[itsIndex + 10], itsData[itsIndex + 11],
+			itsData[itsIndex + 12], itsData[itsIndex + 13], itsData[itsIndex + 14], itsData[itsIndex + 15]
+		});
+		itsIndex += 16;
+		return vAddress;
+	}
+
+	public NetworkDataConverter(){
+		itsData = new List<byte>();
+		itsDataArr = new byte[0];
+	}
+
+	public NetworkDataConverter(byte[] theBytes){
+		itsData = new List<byte>(theBytes);
+		itsDataArr = theBytes;
+	}
+
+	public override byte[] GetBytes(){
+		return itsData.ToArray();
+	}
+
+	public override bool HasBytesLeft(){
+		return itsIndex < itsData.Count;
+	}
+
+	public override long GetByteIndex(){
+		return itsIndex;
+	}
+}
+
+}

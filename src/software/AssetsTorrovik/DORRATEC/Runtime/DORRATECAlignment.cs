@@ -1,0 +1,35 @@
+/// <summary>
+/// Vertikale Ausrichtungsmvariante.
+/// </summary>
+public enum DORRATECAlignmentVertical {
+	/// <summary>
+	/// Oben.
+	/// </summary>
+	Top,
+	/// <summary>
+	/// Zentriert.
+	/// </summary>
+	Middle,
+	/// <summary>
+	/// Unten.
+	/// </summary>
+	Bottom
+}
+
+/// <summary>
+/// Horizontale Ausrichtungsvariante.
+/// </summary>
+public enum DORRATECAlignmentHorizontal {
+	/// <summary>
+	/// Links.
+	/// </summary>
+	Left,
+	/// <summary>
+	/// Zentriert.
+	/// </summary>
+	Middle,
+	/// <summary>
+	/// Rechts.
+	/// </summary>
+	Right
+}
