@@ -44,6 +44,7 @@ namespace DORRATEC.Network
             if (!itsRunning)
             {
                 itsRunning = true;
+                itsServerSocket = null;
                 Thread myThreadAccept = new Thread(ThreadAccept);
                 myThreadAccept.Start();
             }
@@ -162,7 +163,7 @@ namespace DORRATEC.Network
                 else
                     DORRATECDebug.LogError("could not remove connection from list: not found");
             }
-            if (EventHostDisconnected != null)
+            if (EventHostDisconnected != null && myRemoteIP != null)
                 EventHostDisconnected(this, myRemoteIP);
         }
         void OnClientPaketReceived(object theSender, ConnectionServerPaketEventArgs<T> theArgs)

@@ -166,7 +166,7 @@ namespace DORRATEC.Network
 				IPEndPoint myBroadcastEndpoint = new IPEndPoint(IPAddress.Broadcast, thePort);
 				myNewServerSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
 				myNewServerSocket.EnableBroadcast = true;
-				myNewServerSocket.SendTo(theData, theData.Length, SocketFlags.Broadcast, myBroadcastEndpoint);
+				myNewServerSocket.SendTo(theData, theData.Length, SocketFlags.None, myBroadcastEndpoint);
 				myNewServerSocket.Close();
 			}
 			catch (System.Exception ex)

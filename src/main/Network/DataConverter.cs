@@ -4,6 +4,33 @@ using System.Net ;
 
 namespace DORRATEC.Network{
 
+public abstract class DataConverter{
+	public abstract void Add(bool theBool);
+	public abstract void Add(byte theNumber);
+	public abstract void Add(byte[] theData);
+	public abstract void Add(Int16 theNumber);
+	public abstract void Add(Int32 theNumber);
+	public abstract void Add(Int64 theNumber);
+	public abstract void Add(Double theNumber);
+	public abstract void Add(float theNumber);
+	public abstract void Add(string theString);
+	public abstract void Add(IPAddress theAddress);
+	public abstract void ResetToStart();
+	public abstract bool ReadBool();
+	public abstract byte ReadByte();
+	public abstract byte[] ReadData();
+	public abstract int ReadInt();
+	public abstract long ReadLong();
+	public abstract string ReadString();
+	public abstract float ReadFloat();
+	public abstract double ReadDouble();
+	public abstract IPAddress ReadIPAddress4();
+	public abstract IPAddress ReadIPAddress6();
+	public abstract byte[] GetBytes();
+	public abstract bool HasBytesLeft();
+	public abstract long GetByteIndex();
+}
+
 public class NetworkDataConverter : DataConverter{
 	private byte[] itsDataArr;
 	private List<byte> itsData;
