@@ -84,8 +84,8 @@ namespace DORRATEC.Network
                     myNewClient.Start();
                     itsConnections[myAddressString] = myNewClient;
                 }
+                itsConnections[myAddressString].SendPaket(thePaket);
             }
-            itsConnections[myAddressString].SendPaket(thePaket);
         }
         void ThreadAccept()
         {

@@ -207,6 +207,19 @@ namespace DORRATEC.Tests
 		}
 
 		[Fact]
+		public void ConnectionServerReportsAHostThatRefuses()
+		{
+			ConnectionServer<SessionServerPaket> myServer = new ConnectionServer<SessionServerPaket>(PortLoopback + 2); // nothing listens there
+			using SemaphoreSlim myDisconnected = new SemaphoreSlim(0);
+			myServer.EventHostDisconnected += (theSender, theHost) => myDisconnected.Release();
+			for (int i = 0; i < 200; i++) // the refusal races the sender
+			{
+				myServer.SendPaket(IPAddress.Loopback, SessionServerPaket.CreateEnterRequest());
+				Assert.True(myDisconnected.Wait(5000), "EventHostDisconnected");
+			}
+		}
+
+		[Fact]
 		public void ConnectionServerAcceptsAgainAfterARestart()
 		{
 			ConnectionServer<SessionServerPaket> myServer = new ConnectionServer<SessionServerPaket>(PortLoopback + 1);
