@@ -59,7 +59,7 @@ namespace UnityEngine
 
 		public Vector3 extents
 		{
-			get { return new Vector3((itsMax.x - itsMin.x) / 2, (itsMax.y - itsMin.y) / 2, (itsMax.z - itsMin.z) / 2); }
+			get { return new Vector3(size.x / 2, size.y / 2, size.z / 2); }
 		}
 
 		public void Encapsulate(Vector3 thePoint)
