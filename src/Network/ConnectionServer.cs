@@ -23,6 +23,7 @@ namespace DORRATEC.Network
     {
         volatile bool itsRunning = false;
         volatile Socket itsServerSocket;
+        Thread itsThreadAccept;
         volatile Dictionary<string, Client<T>> itsConnections = new Dictionary<string, Client<T>>();
         public event System.Action<object, ConnectionServerPaketEventArgs<T>> EventPaketReceived;
         public event System.Action<object, IPAddress> EventHostDisconnected;
@@ -45,26 +46,30 @@ namespace DORRATEC.Network
             {
                 itsRunning = true;
                 itsServerSocket = null;
-                Thread myThreadAccept = new Thread(ThreadAccept);
-                myThreadAccept.Start();
+                itsThreadAccept = new Thread(ThreadAccept);
+                itsThreadAccept.Start();
             }
         }
         public void Stop()
         {
             if (itsRunning)
             {
-                itsServerSocket.Close();
-                KillAllConnections();
                 itsRunning = false;
+                itsServerSocket.Close();
+                itsThreadAccept.Join();
+                KillAllConnections();
             }
         }
         public void KillAllConnections()
         {
-            foreach (Client<T> myClient in itsConnections.Values)
+            lock (itsConnections)
             {
-                myClient.Stop();
+                foreach (Client<T> myClient in itsConnections.Values)
+                {
+                    myClient.Stop();
+                }
+                itsConnections.Clear();
             }
-            itsConnections.Clear();
         }
         public bool IsActive
         {

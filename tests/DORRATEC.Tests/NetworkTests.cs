@@ -223,16 +223,22 @@ namespace DORRATEC.Tests
 		public void ConnectionServerAcceptsAgainAfterARestart()
 		{
 			ConnectionServer<SessionServerPaket> myServer = new ConnectionServer<SessionServerPaket>(PortLoopback + 1);
-			myServer.EventPaketReceived += (theSender, theArgs) => Record("paket " + theArgs.Paket.Command);
+			using SemaphoreSlim myReceived = new SemaphoreSlim(0);
+			myServer.EventPaketReceived += (theSender, theArgs) => myReceived.Release();
+			myServer.EventNetworkReset += (theSender) => Record("reset");
 			myServer.Start();
 			Connect(PortLoopback + 1).Dispose(); // it listens
-			myServer.Stop();
-			myServer.Start();
 			try
 			{
-				using TcpClient myClient = Connect(PortLoopback + 1);
-				myClient.GetStream().Write(SessionServerPaket.CreateEnterRequest().ToBytes());
-				WaitUntil(() => Happened("paket EnterSession"), "the paket after the restart");
+				for (int i = 0; i < 50; i++) // the old accept thread races the new one
+				{
+					myServer.Stop();
+					myServer.Start();
+					using TcpClient myClient = Connect(PortLoopback + 1);
+					myClient.GetStream().Write(SessionServerPaket.CreateEnterRequest().ToBytes());
+					Assert.True(myReceived.Wait(5000), "timed out waiting for the paket after restart " + i);
+				}
+				Assert.False(Happened("reset"), "EventNetworkReset");
 			}
 			finally
 			{
