@@ -143,7 +143,15 @@ namespace DORRATEC.Network
                 if (myPaket == null)
                     break;
                 byte[] myBuffer = myPaket.ToBytes();
-                itsSocket.Send(myBuffer);
+                try
+                {
+                    itsSocket.Send(myBuffer);
+                }
+                catch (System.Exception ex)
+                {
+                    DORRATECDebug.LogError("ClientSend: Exception:" + ex);
+                    break;
+                }
             }
         }
     }

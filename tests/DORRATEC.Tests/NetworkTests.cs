@@ -247,6 +247,35 @@ namespace DORRATEC.Tests
 		}
 
 		[Fact]
+		public void ConnectionServerGoesOnWhenAHostResetsWhileItSends()
+		{
+			ConnectionServer<SessionServerPaket> myServer = new ConnectionServer<SessionServerPaket>(PortLoopback + 3);
+			myServer.EventPaketReceived += (theSender, theArgs) => Record("paket " + theArgs.Paket.Command);
+			myServer.EventHostDisconnected += (theSender, theHost) => Record("host gone");
+			myServer.Start();
+			try
+			{
+				using TcpClient myClient = Connect(PortLoopback + 3);
+				myClient.GetStream().Write(SessionServerPaket.CreateEnterRequest().ToBytes());
+				WaitUntil(() => Happened("paket EnterSession"), "the paket");
+				for (int i = 0; i < 32; i++) // more than the sockets' buffers: the sending thread waits in Send
+					myServer.SendPaket(IPAddress.Loopback, SessionServerPaket.CreateData(true, new byte[1 << 20]));
+				Thread.Sleep(500);
+				myClient.LingerState = new LingerOption(true, 0);
+				myClient.Close(); // a reset
+				WaitUntil(() => Happened("host gone"), "EventHostDisconnected");
+
+				using TcpClient myNextClient = Connect(PortLoopback + 3); // the process goes on
+				myNextClient.GetStream().Write(SessionServerPaket.CreateUser(Bytes("again")).ToBytes());
+				WaitUntil(() => Happened("paket User"), "the next paket");
+			}
+			finally
+			{
+				myServer.Stop();
+			}
+		}
+
+		[Fact]
 		public void JoiningThePeersSession()
 		{
 			using Peer myPeer = new Peer(itsPeerNamespace, "UserB", "chat");
