@@ -14,7 +14,7 @@ class Program
 	{
 		SessionServer myServer = new SessionServer(itsPortDiscovery, itsPortConnections, 1024);
 		myServer.UserName = theArgs[0];
-		myServer.EventReceivedData += (theSender, theData) => Console.Write(Encoding.UTF8.GetString(theData.Data));
+		myServer.EventReceivedData += (theSender, theData) => Console.Write(Encoding.UTF8.GetString(theData.Data ?? new byte[0])); // an empty store arrives as null
 		myServer.EventReceivedPaket += (theSender, thePaket) => Console.WriteLine("paket: " + Encoding.UTF8.GetString(thePaket.Data));
 		myServer.EventUserJoinedSession += (theSender, theUser) => Console.WriteLine("joined: " + theUser);
 		myServer.EventUserLeftSession += (theSender, theUser) => Console.WriteLine("left: " + theUser);

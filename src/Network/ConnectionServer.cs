@@ -99,8 +99,19 @@ namespace DORRATEC.Network
                 if (itsServerSocket == null)
                 {
                     itsServerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    itsServerSocket.Bind(new IPEndPoint(IPAddress.Any, itsPort));
-                    itsServerSocket.Listen(10);
+                    try
+                    {
+                        itsServerSocket.Bind(new IPEndPoint(IPAddress.Any, itsPort));
+                        itsServerSocket.Listen(10);
+                    }
+                    catch (SocketException ex)
+                    {
+                        //port in use: the server stops
+                        DORRATECDebug.LogError("CS: could not listen on port " + itsPort + ": " + ex);
+                        itsServerSocket.Close();
+                        itsRunning = false;
+                        return;
+                    }
                 }
                 try
                 {

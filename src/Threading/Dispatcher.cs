@@ -24,11 +24,14 @@ namespace DORRATEC.Threading
         }
         public void ClearDispatch(Guid theID)
         {
-            if (itsListIds.Contains(theID))
+            lock (itsListActions)
             {
-                int myIndex = itsListIds.IndexOf(theID);
-                itsListIds.RemoveAt(myIndex);
-                itsListActions.RemoveAt(myIndex);
+                if (itsListIds.Contains(theID))
+                {
+                    int myIndex = itsListIds.IndexOf(theID);
+                    itsListIds.RemoveAt(myIndex);
+                    itsListActions.RemoveAt(myIndex);
+                }
             }
         }
         public void Process()
@@ -38,6 +41,8 @@ namespace DORRATEC.Threading
                 Action myCurrentAction = null;
                 lock (itsListActions)
                 {
+                    if (itsListActions.Count == 0)
+                        break;
                     myCurrentAction = itsListActions[0];
                     itsListIds.RemoveAt(0);
                     itsListActions.RemoveAt(0);

@@ -33,6 +33,30 @@ namespace DORRATEC.Tests
 		}
 
 		[Fact]
+		public async Task DispatcherClearsWhileAnotherThreadProcesses()
+		{
+			Dispatcher myDispatcher = new Dispatcher();
+			int[] myRuns = new int[100000];
+			Task myProducer = Task.Run(() =>
+			{
+				for (int i = 0; i < myRuns.Length; i += 2)
+				{
+					int myKept = i, myCleared = i + 1;
+					Guid myClearedID = Guid.NewGuid();
+					myDispatcher.Dispatch(Guid.NewGuid(), () => myRuns[myKept]++);
+					myDispatcher.Dispatch(myClearedID, () => myRuns[myCleared]++);
+					myDispatcher.ClearDispatch(myClearedID);
+				}
+			});
+			while (!myProducer.IsCompleted)
+				myDispatcher.Process();
+			await myProducer;
+			myDispatcher.Process();
+			for (int i = 0; i < myRuns.Length; i += 2)
+				Assert.True(myRuns[i] == 1, "the kept action " + i + " ran " + myRuns[i] + " times");
+		}
+
+		[Fact]
 		public async Task QueueDequeueWaitsForTheProducer()
 		{
 			ProducerConsumerQueue<string> myQueue = new ProducerConsumerQueue<string>();

@@ -247,6 +247,29 @@ namespace DORRATEC.Tests
 		}
 
 		[Fact]
+		public void ConnectionServerStopsWhenItsPortIsTaken()
+		{
+			ConnectionServer<SessionServerPaket> myServer = new ConnectionServer<SessionServerPaket>(PortLoopback + 4);
+			myServer.EventPaketReceived += (theSender, theArgs) => Record("paket " + theArgs.Paket.Command);
+			TcpListener myOther = new TcpListener(IPAddress.Any, PortLoopback + 4);
+			myOther.Start();
+			myServer.Start();
+			WaitUntil(() => !myServer.IsActive, "IsActive false");
+			myOther.Stop();
+			myServer.Start(); // the port is free again
+			try
+			{
+				using TcpClient myClient = Connect(PortLoopback + 4);
+				myClient.GetStream().Write(SessionServerPaket.CreateEnterRequest().ToBytes());
+				WaitUntil(() => Happened("paket EnterSession"), "the paket");
+			}
+			finally
+			{
+				myServer.Stop();
+			}
+		}
+
+		[Fact]
 		public void ConnectionServerGoesOnWhenAHostResetsWhileItSends()
 		{
 			ConnectionServer<SessionServerPaket> myServer = new ConnectionServer<SessionServerPaket>(PortLoopback + 3);
@@ -314,10 +337,10 @@ namespace DORRATEC.Tests
 			try
 			{
 				myServer.EnterSession("owned");
-				myServer.AddData(Bytes("history\n"));
-				using Peer myPeer = new Peer(itsPeerNamespace, "UserB", "owned");
+				using Peer myPeer = new Peer(itsPeerNamespace, "UserB", "owned"); // joins while the data is empty
 				WaitUntil(() => Happened("client 1"), "EventClientConnected");
 				Assert.True(myServer.GetIsSessionOwner());
+				myServer.AddData(Bytes("history\n"));
 				WaitUntil(() => myPeer.Printed("history"), "the data at the peer");
 
 				myServer.DistributeToClient(1, Bytes("to you"));
