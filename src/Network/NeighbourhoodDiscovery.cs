@@ -16,11 +16,11 @@ namespace DORRATEC.Network
 		volatile float itsTimeWatchDog = 0;
 		volatile float itsTimeLastDiscovery = 0;
 		const int itsIntervalDiscovery = 10; //seconds
-		const int itsHostMaxTimeWithoutActivty = 30; //seconds
+		const int itsHostMaxTimeWithoutActivity = 30; //seconds
 
 		volatile System.Net.Sockets.Socket itsSocketServer = null;
 		const string itsMessageAppear = "UP  ";
-		const string itsMessageDisAppear = "DOWN";
+		const string itsMessageDisappear = "DOWN";
 		const string itsMessageDiscovery = "DISC";
 		public class NeighbourhoodDiscoveryEventArgs : System.EventArgs
 		{
@@ -100,7 +100,7 @@ namespace DORRATEC.Network
 
 		public void Refresh()
 		{
-			itsTimeLastDiscovery = itsTimeWatchDog; //disable gthe auto-discovery triggered by the watchdog
+			itsTimeLastDiscovery = itsTimeWatchDog; //disable the auto-discovery triggered by the watchdog
 			SendMessageDiscovery();
 		}
 		#endregion
@@ -316,7 +316,7 @@ namespace DORRATEC.Network
 			}
 
 			//disappear:
-			SendBroadcast(itsPort, itsMessageDisAppear + itsStatusMessage);
+			SendBroadcast(itsPort, itsMessageDisappear + itsStatusMessage);
 		}
 		void CheckForInactiveHosts()
 		{
@@ -325,7 +325,7 @@ namespace DORRATEC.Network
 				System.Collections.Generic.List<IPAddress> myKeyList = new System.Collections.Generic.List<IPAddress>();
 				foreach (IPAddress myAddress in itsNeighbourhood.Keys)
 				{
-					if (itsTimeWatchDog > itsNeighbourhood[myAddress].LastActivity + itsHostMaxTimeWithoutActivty)
+					if (itsTimeWatchDog > itsNeighbourhood[myAddress].LastActivity + itsHostMaxTimeWithoutActivity)
 						myKeyList.Add(myAddress);
 				}
 				foreach (IPAddress myAddress in myKeyList)
@@ -336,9 +336,9 @@ namespace DORRATEC.Network
 				}
 			}
 		}
-		void DecodeMessage(byte[] aBuffer, IPAddress theAddress)
+		void DecodeMessage(byte[] theBuffer, IPAddress theAddress)
 		{
-			string myMessageInput = Encoding.UTF8.GetString(aBuffer).Trim('\0');
+			string myMessageInput = Encoding.UTF8.GetString(theBuffer).Trim('\0');
 
 			//shorter messages cannot be complete or valid
 			if(myMessageInput.Length<4)
@@ -352,15 +352,15 @@ namespace DORRATEC.Network
 				return;
 
 			string myMessageType = myMessageInput.Substring(0, 4);
-			string myMessageUSer = "";
+			string myMessageUser = "";
 			if (myMessageInput.Length > 4) //message without content is allowed
-				myMessageUSer = myMessageInput.Substring(4);
+				myMessageUser = myMessageInput.Substring(4);
 
 			if (myMessageType == itsMessageAppear)
 			{
-				OnRefreshedHost(theAddress, myMessageUSer);
+				OnRefreshedHost(theAddress, myMessageUser);
 			}
-			else if (myMessageType == itsMessageDisAppear)
+			else if (myMessageType == itsMessageDisappear)
 			{
 				lock (itsSyncObjectNeighbourhood)
 				{
@@ -370,7 +370,7 @@ namespace DORRATEC.Network
 
 						//inform over event:
 						if (EventNeighbourDisappeared != null)
-							EventNeighbourDisappeared(this, new NeighbourhoodDiscoveryEventArgs(theAddress, myMessageUSer));
+							EventNeighbourDisappeared(this, new NeighbourhoodDiscoveryEventArgs(theAddress, myMessageUser));
 					}
 				}
 			}
@@ -379,7 +379,7 @@ namespace DORRATEC.Network
 				itsTimeLastDiscovery = itsTimeWatchDog;
 				//refresh itself in other people network
 				SendMessageAppear();
-				OnRefreshedHost(theAddress, myMessageUSer);
+				OnRefreshedHost(theAddress, myMessageUser);
 			}
 			else
 			{

@@ -61,7 +61,7 @@ namespace DORRATEC.Network
 			itsND.EventNeighbourAppeared += HandleNeighbourhoodChanged;
 			itsND.EventNeighbourRefreshed += HandleNeighbourhoodChanged;
 			itsND.EventNeighbourDisappeared += HandleNeighbourhoodChanged;
-			itsND.EventError += itsND_EventError;
+			itsND.EventError += HandleNDError;
 			UpdateStatusMessage();
 
 			itsCS = new ConnectionServer<SessionServerPaket>(thePortConnections);
@@ -110,7 +110,7 @@ namespace DORRATEC.Network
 			}
 		}
 
-		void HandleCS_EventNetworkReset(object obj)
+		void HandleCS_EventNetworkReset(object theSender)
 		{
 			ExitAllSessions();
 			if (EventNetworkReset != null)
@@ -185,7 +185,7 @@ namespace DORRATEC.Network
 			}
 		}
 
-		void itsND_EventError(object arg1, string theError, Exception theException)
+		void HandleNDError(object theSender, string theError, Exception theException)
 		{
 			if (EventNDError != null)
 				EventNDError(this, theError, theException);
@@ -588,7 +588,7 @@ namespace DORRATEC.Network
 				itsCS.SendPaket(x.Remote, SessionServerPaket.CreateEnterRequest());
 		}
 
-		private void HandleTimerNetworkConnectionTimeout(object sender, ElapsedEventArgs e)
+		private void HandleTimerNetworkConnectionTimeout(object theSender, ElapsedEventArgs theArgs)
 		{
 			if (itsWaitingForSessionInfoPaketOnSession != null)
 			{

@@ -1,5 +1,5 @@
 /// <summary>
-/// Vertikale Ausrichtungsmvariante.
+/// Vertikale Ausrichtungsvariante.
 /// </summary>
 public enum DORRATECAlignmentVertical {
 	/// <summary>
