@@ -1,6 +1,6 @@
-using System ;
-using System.Collections.Generic ;
-using System.Net ;
+using System;
+using System.Collections.Generic;
+using System.Net;
 
 namespace DORRATEC.Network{
 
@@ -116,13 +116,13 @@ public class NetworkDataConverter : DataConverter{
 	}
 
 	public override int ReadInt(){
-		int vInt = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(itsDataArr, (Int32)itsIndex));
+		int vInt = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(itsDataArr, itsIndex));
 		itsIndex += 4;
 		return vInt;
 	}
 
 	public override long ReadLong(){
-		long vLong = IPAddress.NetworkToHostOrder(BitConverter.ToInt64(itsDataArr, (Int32)itsIndex));
+		long vLong = IPAddress.NetworkToHostOrder(BitConverter.ToInt64(itsDataArr, itsIndex));
 		itsIndex += 8;
 		return vLong;
 	}
@@ -135,13 +135,13 @@ public class NetworkDataConverter : DataConverter{
 	}
 
 	public override float ReadFloat(){
-		double vFloat = BitConverter.Int64BitsToDouble(IPAddress.NetworkToHostOrder(BitConverter.ToInt64(itsDataArr, (Int32)itsIndex)));
+		double vFloat = BitConverter.Int64BitsToDouble(IPAddress.NetworkToHostOrder(BitConverter.ToInt64(itsDataArr, itsIndex)));
 		itsIndex += 8;
 		return (float)vFloat;
 	}
 
 	public override double ReadDouble(){
-		double vDouble = BitConverter.Int64BitsToDouble(IPAddress.NetworkToHostOrder(BitConverter.ToInt64(itsDataArr, (Int32)itsIndex)));
+		double vDouble = BitConverter.Int64BitsToDouble(IPAddress.NetworkToHostOrder(BitConverter.ToInt64(itsDataArr, itsIndex)));
 		itsIndex += 8;
 		return vDouble;
 	}

@@ -229,8 +229,7 @@ namespace DORRATEC.Network
 				{
 					try
 					{
-						IPEndPoint myServerEP = null;
-						myServerEP = new IPEndPoint(IPAddress.Any, itsPort);
+						IPEndPoint myServerEP = new IPEndPoint(IPAddress.Any, itsPort);
 						itsSocketServer.Bind(myServerEP);
 						itsState = 3;
 					}

@@ -89,7 +89,7 @@ namespace DORRATEC.Network
 			itsND.Refresh();
 
 			//remove endpoint from participant list
-			var ID = new byte?();
+			byte? ID = null;
 			lock (itsSessionParticipants)
 			{
 				foreach (byte id in itsSessionParticipants.Keys)
@@ -162,7 +162,7 @@ namespace DORRATEC.Network
 				byte theNewParticipantID = 0;
 				lock (itsSessionParticipants)
 				{
-					theNewParticipantID = ((byte)(GetSessionParticipantMaxID() + 1));
+					theNewParticipantID = (byte)(GetSessionParticipantMaxID() + 1);
 					itsSessionParticipants[theNewParticipantID] = theRemoteIP;
 				}
 
@@ -760,7 +760,7 @@ namespace DORRATEC.Network
 			private const char itsSeparator = '@';
 			public static SSHostInfo Decode(string theData)
 			{
-				string[] theParts = theData.Split(SSHostInfo.itsSeparator);
+				string[] theParts = theData.Split(itsSeparator);
 				if (theParts.Length == 3)
 				{
 					byte theID = 0;

@@ -20,7 +20,7 @@ namespace DORRATEC.Unity
 
 		public DORRATECBounds(Bounds? theBounds)
 		{
-			itsEmpty = theBounds.HasValue ? false : true;
+			itsEmpty = !theBounds.HasValue;
 			if (theBounds.HasValue) itsBounds = theBounds.Value;
 		}
 
