@@ -32,7 +32,6 @@ public abstract class DataConverter{
 }
 
 public class NetworkDataConverter : DataConverter{
-	private byte[] itsDataArr;
 	private List<byte> itsData;
 	private int itsIndex;
 
@@ -88,7 +87,6 @@ public class NetworkDataConverter : DataConverter{
 
 	public override void ResetToStart(){
 		itsIndex = 0;
-		itsData.Clear();
 	}
 
 	public override bool ReadBool(){
@@ -116,32 +114,32 @@ public class NetworkDataConverter : DataConverter{
 	}
 
 	public override int ReadInt(){
-		int vInt = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(itsDataArr, itsIndex));
+		int vInt = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(itsData.GetRange(itsIndex, 4).ToArray(), 0));
 		itsIndex += 4;
 		return vInt;
 	}
 
 	public override long ReadLong(){
-		long vLong = IPAddress.NetworkToHostOrder(BitConverter.ToInt64(itsDataArr, itsIndex));
+		long vLong = IPAddress.NetworkToHostOrder(BitConverter.ToInt64(itsData.GetRange(itsIndex, 8).ToArray(), 0));
 		itsIndex += 8;
 		return vLong;
 	}
 
 	public override string ReadString(){
 		int vLength = ReadInt();
-		string vString = System.Text.Encoding.BigEndianUnicode.GetString(itsDataArr, itsIndex, vLength);
+		string vString = System.Text.Encoding.BigEndianUnicode.GetString(itsData.GetRange(itsIndex, vLength).ToArray());
 		itsIndex += vLength;
 		return vString;
 	}
 
 	public override float ReadFloat(){
-		double vFloat = BitConverter.Int64BitsToDouble(IPAddress.NetworkToHostOrder(BitConverter.ToInt64(itsDataArr, itsIndex)));
+		double vFloat = BitConverter.Int64BitsToDouble(IPAddress.NetworkToHostOrder(BitConverter.ToInt64(itsData.GetRange(itsIndex, 8).ToArray(), 0)));
 		itsIndex += 8;
 		return (float)vFloat;
 	}
 
 	public override double ReadDouble(){
-		double vDouble = BitConverter.Int64BitsToDouble(IPAddress.NetworkToHostOrder(BitConverter.ToInt64(itsDataArr, itsIndex)));
+		double vDouble = BitConverter.Int64BitsToDouble(IPAddress.NetworkToHostOrder(BitConverter.ToInt64(itsData.GetRange(itsIndex, 8).ToArray(), 0)));
 		itsIndex += 8;
 		return vDouble;
 	}
@@ -165,12 +163,10 @@ public class NetworkDataConverter : DataConverter{
 
 	public NetworkDataConverter(){
 		itsData = new List<byte>();
-		itsDataArr = new byte[0];
 	}
 
 	public NetworkDataConverter(byte[] theBytes){
 		itsData = new List<byte>(theBytes);
-		itsDataArr = theBytes;
 	}
 
 	public override byte[] GetBytes(){

@@ -36,18 +36,22 @@ namespace DORRATEC.Tests
 			Assert.Equal(new byte[] { 1, 2, 3, 4 }, myBytes[8..12]); // network byte order
 
 			NetworkDataConverter myReader = new NetworkDataConverter(myBytes);
-			Assert.True(myReader.ReadBool());
-			Assert.Equal(7, myReader.ReadByte());
-			Assert.Equal(new byte[] { 1, 2 }, myReader.ReadData());
-			Assert.Equal(0x01020304, myReader.ReadInt());
-			Assert.Equal(-(1L << 40), myReader.ReadLong());
-			Assert.Equal(1.5f, myReader.ReadFloat());
-			Assert.Equal(-2.25, myReader.ReadDouble());
-			Assert.Equal("Grüße", myReader.ReadString());
-			Assert.Equal(IPAddress.Parse("10.1.2.3"), myReader.ReadIPAddress4());
-			Assert.True(myReader.HasBytesLeft());
-			Assert.Equal(IPAddress.Parse("fe80::1"), myReader.ReadIPAddress6());
-			Assert.False(myReader.HasBytesLeft());
+			foreach (NetworkDataConverter myConverter in new[] { myReader, myReader, myWriter }) // the reader twice; the writer reads what was added
+			{
+				Assert.True(myConverter.ReadBool());
+				Assert.Equal(7, myConverter.ReadByte());
+				Assert.Equal(new byte[] { 1, 2 }, myConverter.ReadData());
+				Assert.Equal(0x01020304, myConverter.ReadInt());
+				Assert.Equal(-(1L << 40), myConverter.ReadLong());
+				Assert.Equal(1.5f, myConverter.ReadFloat());
+				Assert.Equal(-2.25, myConverter.ReadDouble());
+				Assert.Equal("Grüße", myConverter.ReadString());
+				Assert.Equal(IPAddress.Parse("10.1.2.3"), myConverter.ReadIPAddress4());
+				Assert.True(myConverter.HasBytesLeft());
+				Assert.Equal(IPAddress.Parse("fe80::1"), myConverter.ReadIPAddress6());
+				Assert.False(myConverter.HasBytesLeft());
+				myConverter.ResetToStart(); // the next pass reads from the start
+			}
 		}
 
 		[Fact]
