@@ -32,6 +32,7 @@ namespace DORRATEC.Network
         {
             itsAddress = theAddress;
             itsPort = thePort;
+            itsSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         }
         public Client(Socket theSocket)
         {
@@ -80,9 +81,8 @@ namespace DORRATEC.Network
         {
             try
             {
-                if (itsSocket == null)
+                if (itsAddress != null)
                 {
-                    itsSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     itsSocket.Connect(new IPEndPoint(itsAddress, itsPort));
                 }
                 itsSocket.NoDelay = true;

@@ -30,6 +30,7 @@ namespace DORRATEC.Network
         public event System.Action<object, ClientProgressEventArgs> EventReceiveProgress;
         public event System.Action<object> EventNetworkReset;
         int itsPort;
+        object itsStartStopSync = new object();
 
         public ConnectionServer(int thePort)
         {
@@ -54,8 +55,12 @@ namespace DORRATEC.Network
         {
             if (itsRunning)
             {
-                itsRunning = false;
-                itsServerSocket.Close();
+                lock (itsStartStopSync)
+                {
+                    itsRunning = false;
+                    if (itsServerSocket != null)
+                        itsServerSocket.Close();
+                }
                 itsThreadAccept.Join();
                 KillAllConnections();
             }
@@ -98,19 +103,25 @@ namespace DORRATEC.Network
             {
                 if (itsServerSocket == null)
                 {
-                    itsServerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    try
+                    lock (itsStartStopSync)
                     {
-                        itsServerSocket.Bind(new IPEndPoint(IPAddress.Any, itsPort));
-                        itsServerSocket.Listen(10);
-                    }
-                    catch (SocketException ex)
-                    {
-                        //port in use: the server stops
-                        DORRATECDebug.LogError("CS: could not listen on port " + itsPort + ": " + ex);
-                        itsServerSocket.Close();
-                        itsRunning = false;
-                        return;
+                        //stopped before the socket was made
+                        if (!itsRunning)
+                            return;
+                        itsServerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                        try
+                        {
+                            itsServerSocket.Bind(new IPEndPoint(IPAddress.Any, itsPort));
+                            itsServerSocket.Listen(10);
+                        }
+                        catch (SocketException ex)
+                        {
+                            //port in use: the server stops
+                            DORRATECDebug.LogError("CS: could not listen on port " + itsPort + ": " + ex);
+                            itsServerSocket.Close();
+                            itsRunning = false;
+                            return;
+                        }
                     }
                 }
                 try
@@ -131,6 +142,7 @@ namespace DORRATEC.Network
                             itsConnections[((IPEndPoint)myConnection.RemoteEndPoint).Address.ToString()] = myNewClient;
                             myNewClient.EventPaketReceived += OnClientPaketReceived;
                             myNewClient.EventClientClose += OnClientClosed;
+                            myNewClient.EventPaketReceiveProgress += OnClientReceiveProgress;
                             myNewClient.Start();
                         }
                     }
@@ -139,7 +151,11 @@ namespace DORRATEC.Network
                 {
                     if (ex.SocketErrorCode == SocketError.NetworkDown)
                     {
-                        itsServerSocket = null;
+                        lock (itsStartStopSync)
+                        {
+                            itsServerSocket.Close();
+                            itsServerSocket = null;
+                        }
                     }
                 }
                 catch (Exception ex)

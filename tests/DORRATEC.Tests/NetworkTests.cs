@@ -183,12 +183,14 @@ namespace DORRATEC.Tests
 			ConnectionServer<SessionServerPaket> myServer = new ConnectionServer<SessionServerPaket>(PortLoopback);
 			myServer.EventPaketReceived += (theSender, theArgs) => Record("paket " + theArgs.Paket.Command + " " + Encoding.UTF8.GetString(theArgs.Paket.Data));
 			myServer.EventHostDisconnected += (theSender, theHost) => Record("host gone " + theHost);
+			myServer.EventReceiveProgress += (theSender, theArgs) => Record("progress " + theArgs.Current + "/" + theArgs.All);
 			myServer.Start();
 			try
 			{
 				using TcpClient myClient = Connect(PortLoopback);
 				myClient.GetStream().Write(SessionServerPaket.CreateUser(Bytes("hello")).ToBytes());
 				WaitUntil(() => Happened("paket User hello"), "the paket");
+				Assert.True(Happened("progress 5/5"), "EventReceiveProgress of the accepted connection");
 
 				myServer.SendPaket(IPAddress.Loopback, SessionServerPaket.CreateData(true, Bytes("answer")));
 				byte[] myAnswer = new byte[new SessionServerPaket().GetHeaderSize() + 6];
@@ -216,6 +218,8 @@ namespace DORRATEC.Tests
 			{
 				myServer.SendPaket(IPAddress.Loopback, SessionServerPaket.CreateEnterRequest());
 				Assert.True(myDisconnected.Wait(5000), "EventHostDisconnected");
+				myServer.SendPaket(IPAddress.Loopback, SessionServerPaket.CreateEnterRequest());
+				myServer.KillAllConnections(); // before the new connection has its socket
 			}
 		}
 
@@ -233,6 +237,8 @@ namespace DORRATEC.Tests
 				for (int i = 0; i < 50; i++) // the old accept thread races the new one
 				{
 					myServer.Stop();
+					myServer.Start();
+					myServer.Stop(); // before the accept thread has its socket
 					myServer.Start();
 					using TcpClient myClient = Connect(PortLoopback + 1);
 					myClient.GetStream().Write(SessionServerPaket.CreateEnterRequest().ToBytes());
