@@ -95,7 +95,10 @@ namespace DORRATEC.Network
 		#region public
 		public NeighbourhoodHost[] GetNeighbourhood()
 		{
-			return new System.Collections.Generic.List<NeighbourhoodHost>(itsNeighbourhood.Values).ToArray();
+			lock (itsSyncObjectNeighbourhood)
+			{
+				return new System.Collections.Generic.List<NeighbourhoodHost>(itsNeighbourhood.Values).ToArray();
+			}
 		}
 
 		public void Refresh()
@@ -162,12 +165,11 @@ namespace DORRATEC.Network
 		{
 			try
 			{
-				Socket myNewServerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+				using Socket myNewServerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 				IPEndPoint myBroadcastEndpoint = new IPEndPoint(IPAddress.Broadcast, thePort);
 				myNewServerSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
 				myNewServerSocket.EnableBroadcast = true;
 				myNewServerSocket.SendTo(theData, theData.Length, SocketFlags.None, myBroadcastEndpoint);
-				myNewServerSocket.Close();
 			}
 			catch (System.Exception ex)
 			{
