@@ -27,6 +27,7 @@ namespace DORRATEC.Network
 		public event Action<object, string, Exception> EventNDError;
 
 		Dictionary<byte, IPAddress> itsSessionParticipants = new Dictionary<byte, IPAddress>();
+		object itsSyncObjectSessionParticipants = new object();
 		string[] itsListSessions = new string[0];
 		string[] itsListUsers = new string[0];
 		string[] itsListUsersInSession = new string[0];
@@ -43,6 +44,7 @@ namespace DORRATEC.Network
 
 		byte itsSessionParticipantID = 0;
 		byte[] itsDataStore = null;
+		object itsSyncObjectDataStore = new object();
 		int itsDataStoreIndex = 0;
 		string itsUserName = "";
 		string itsSessionName = "";
@@ -90,7 +92,7 @@ namespace DORRATEC.Network
 
 			//remove endpoint from participant list
 			byte? ID = null;
-			lock (itsSessionParticipants)
+			lock (itsSyncObjectSessionParticipants)
 			{
 				foreach (byte id in itsSessionParticipants.Keys)
 					if (itsSessionParticipants[id].ToString() == theHost.ToString())
@@ -148,7 +150,7 @@ namespace DORRATEC.Network
 
 		void ReceivedPaketEnterSession(IPAddress theLocalIP, IPAddress theRemoteIP, SessionServerPaket thePaket)
 		{
-			lock (itsSessionParticipants)
+			lock (itsSyncObjectSessionParticipants)
 			{
 				if (itsSessionParticipants.Count == 0)
 				{
@@ -160,18 +162,18 @@ namespace DORRATEC.Network
 			if (GetIsSessionOwner())
 			{//we are session owner
 				byte theNewParticipantID = 0;
-				lock (itsSessionParticipants)
+				lock (itsSyncObjectSessionParticipants)
 				{
 					theNewParticipantID = (byte)(GetSessionParticipantMaxID() + 1);
 					itsSessionParticipants[theNewParticipantID] = theRemoteIP;
-				}
 
-				//send the new session infos to all other participants
-				foreach (IPAddress theIP in itsSessionParticipants.Values)
-				{
-					if (GetIsLocalIP(theIP))
-						continue;
-					itsCS.SendPaket(theIP, SessionServerPaket.CreateSessionInfo(itsSessionName, itsSessionParticipants, GetSessionTimeTicks()));
+					//send the new session infos to all other participants
+					foreach (IPAddress theIP in itsSessionParticipants.Values)
+					{
+						if (GetIsLocalIP(theIP))
+							continue;
+						itsCS.SendPaket(theIP, SessionServerPaket.CreateSessionInfo(itsSessionName, itsSessionParticipants, GetSessionTimeTicks()));
+					}
 				}
 
 				if (EventClientConnect != null)
@@ -199,8 +201,11 @@ namespace DORRATEC.Network
 				{
 					EnterSessionInternal(itsWaitingForSessionInfoPaketOnSession);
 					itsSessionStartTime = DateTime.Now - new TimeSpan(thePaket.SessionTime);
-					itsSessionParticipants = thePaket.Hosts;
-					UpdateMyParticipantID();
+					lock (itsSyncObjectSessionParticipants)
+					{
+						itsSessionParticipants = thePaket.Hosts;
+						UpdateMyParticipantID();
+					}
 
 					UpdateUserSessionLists(false);
 					itsWaitingForSessionInfoPaketOnSession = null;
@@ -215,8 +220,11 @@ namespace DORRATEC.Network
 			{
 				if (itsSessionParticipants.Count > 0 && thePaket.SessionName == itsSessionName && itsWaitingForSessionInfoPaketOnSession == null)
 				{
-					itsSessionParticipants = thePaket.Hosts;
-					UpdateMyParticipantID();
+					lock (itsSyncObjectSessionParticipants)
+					{
+						itsSessionParticipants = thePaket.Hosts;
+						UpdateMyParticipantID();
+					}
 				}
 			}
 		}
@@ -289,6 +297,8 @@ namespace DORRATEC.Network
 			List<string> theSessions = new List<string>();
 			List<string> theUsers = new List<string>();
 			List<string> theUsersInSession = new List<string>();
+			var theMessageUsersJoinedSession = new List<string>();
+			var theMessageUsersLeftSession = new List<string>();
 
 			itsDictSessionInfos.Clear();
 			foreach (NeighbourhoodHost p in itsND.GetNeighbourhood())
@@ -326,41 +336,42 @@ namespace DORRATEC.Network
 				}
 			}
 
-			foreach (byte theID in itsSessionParticipants.Keys)
+			lock (itsSyncObjectSessionParticipants)
 			{
-				if (theID != GetMySessionParticipantID())
+				foreach (byte theID in itsSessionParticipants.Keys)
 				{
-					var theIP = itsSessionParticipants[theID];
-					string theUserName = "Unknown";
-					if (itsDictIPToUserName.ContainsKey(theIP))
-						theUserName = itsDictIPToUserName[theIP];
-					theUsersInSession.Add(theUserName);
+					if (theID != GetMySessionParticipantID())
+					{
+						var theIP = itsSessionParticipants[theID];
+						string theUserName = "Unknown";
+						if (itsDictIPToUserName.ContainsKey(theIP))
+							theUserName = itsDictIPToUserName[theIP];
+						theUsersInSession.Add(theUserName);
+					}
 				}
-			}
 
-			//determine users who joined our session
-			var theMessageUsersJoinedSession = new List<string>();
-			foreach (IPAddress theIP in itsSessionParticipants.Values)
-			{
-				if (itsDictIPToUserName.ContainsKey(theIP) && !DORRATECUtility.ContainsItem(itsListIPsInSession, theIP))
+				//determine users who joined our session
+				foreach (IPAddress theIP in itsSessionParticipants.Values)
 				{
-					theMessageUsersJoinedSession.Add(itsDictIPToUserName[theIP]);
+					if (itsDictIPToUserName.ContainsKey(theIP) && !DORRATECUtility.ContainsItem(itsListIPsInSession, theIP))
+					{
+						theMessageUsersJoinedSession.Add(itsDictIPToUserName[theIP]);
+					}
 				}
-			}
 
-			//determine users who left our session
-			var theMessageUsersLeftSession = new List<string>();
-			for (int i = 0; i < itsListIPsInSession.Count; i++)
-			{
-				var theIP = itsListIPsInSession[i];
-				if (itsDictIPToUserName.ContainsKey(theIP) && !itsSessionParticipants.ContainsValue(theIP))
+				//determine users who left our session
+				for (int i = 0; i < itsListIPsInSession.Count; i++)
 				{
-                    theMessageUsersLeftSession.Add(itsDictIPToUserName[theIP]);
+					var theIP = itsListIPsInSession[i];
+					if (itsDictIPToUserName.ContainsKey(theIP) && !itsSessionParticipants.ContainsValue(theIP))
+					{
+						theMessageUsersLeftSession.Add(itsDictIPToUserName[theIP]);
+					}
 				}
-			}
 
-			itsListIPsInSession.Clear();
-			itsListIPsInSession.AddRange(itsSessionParticipants.Values);
+				itsListIPsInSession.Clear();
+				itsListIPsInSession.AddRange(itsSessionParticipants.Values);
+			}
 
 			itsListSessions = theSessions.ToArray();
 			itsListUsers = theUsers.ToArray();
@@ -414,7 +425,7 @@ namespace DORRATEC.Network
 
 		void ClearDataStore()
 		{
-			lock (itsDataStore)
+			lock (itsSyncObjectDataStore)
 			{//every session starts with new engine, so we have to delete all other data we kept
 				itsDataStoreIndex = 0;
 			}
@@ -427,7 +438,7 @@ namespace DORRATEC.Network
 			if (theDataDiff.Length == 0)
 				return;
 
-			lock (itsDataStore)
+			lock (itsSyncObjectDataStore)
 			{
 				//resize if necessary
 				if (itsDataStoreIndex + theDataDiff.Length > itsDataStore.Length)
@@ -448,19 +459,22 @@ namespace DORRATEC.Network
 			SessionServerPaket theSendPaket = SessionServerPaket.CreateData(true, theDataDiff);
 			if (GetIsSessionOwner())
 			{//distribute diffs from client r to all hosts in session
-				foreach (IPAddress theSessionHostIP in itsSessionParticipants.Values)
+				lock (itsSyncObjectSessionParticipants)
 				{
-					bool theCancel = false;
-					foreach (IPAddress r in theIgnoreIP)
-						if (r.ToString() == theSessionHostIP.ToString())
-						{
-							theCancel = true;
-							break;
-						}
+					foreach (IPAddress theSessionHostIP in itsSessionParticipants.Values)
+					{
+						bool theCancel = false;
+						foreach (IPAddress r in theIgnoreIP)
+							if (r.ToString() == theSessionHostIP.ToString())
+							{
+								theCancel = true;
+								break;
+							}
 
-					if (theCancel) continue;
-					if (GetIsLocalIP(theSessionHostIP)) continue;
-					itsCS.SendPaket(theSessionHostIP, theSendPaket);
+						if (theCancel) continue;
+						if (GetIsLocalIP(theSessionHostIP)) continue;
+						itsCS.SendPaket(theSessionHostIP, theSendPaket);
+					}
 				}
 			}
 			else//notify owner after receive -> possible improvement: send those messages in a queue
@@ -532,12 +546,15 @@ namespace DORRATEC.Network
 
 		public bool GetIsSessionOwner()
 		{
-			if (itsSessionParticipants.Count <= 1)
-				return true;
+			lock (itsSyncObjectSessionParticipants)
+			{
+				if (itsSessionParticipants.Count <= 1)
+					return true;
 
-			if (GetIsLocalIP(GetSessionOwnerIP()))
-				return true;
-			return false;
+				if (GetIsLocalIP(GetSessionOwnerIP()))
+					return true;
+				return false;
+			}
 		}
 
 		public string[] GetSessions()
@@ -605,7 +622,10 @@ namespace DORRATEC.Network
 			if (EventSessionTimeUpdated != null)
 				EventSessionTimeUpdated(this);
 			ClearDataStore();
-			itsSessionParticipants.Clear();
+			lock (itsSyncObjectSessionParticipants)
+			{
+				itsSessionParticipants.Clear();
+			}
 			itsSessionParticipantID = 0;
 			UpdateStatusMessage();
 			UpdateUserSessionLists(false);
@@ -711,11 +731,14 @@ namespace DORRATEC.Network
 			if (!GetIsSessionOwner())
 				return;
 
-			foreach (var theSessionHostIP in itsSessionParticipants.Values)
+			lock (itsSyncObjectSessionParticipants)
 			{
-				if (GetIsLocalIP(theSessionHostIP))
-					continue;
-				itsCS.SendPaket(theSessionHostIP, SessionServerPaket.CreateUser(theData));
+				foreach (var theSessionHostIP in itsSessionParticipants.Values)
+				{
+					if (GetIsLocalIP(theSessionHostIP))
+						continue;
+					itsCS.SendPaket(theSessionHostIP, SessionServerPaket.CreateUser(theData));
+				}
 			}
 		}
 
@@ -730,7 +753,7 @@ namespace DORRATEC.Network
 		public byte[] GetCurrentData()
 		{
 			byte[] theData = null;
-			lock (itsDataStore)
+			lock (itsSyncObjectDataStore)
 			{
 				theData = new byte[itsDataStoreIndex];
 				Buffer.BlockCopy(itsDataStore, 0, theData, 0, itsDataStoreIndex);

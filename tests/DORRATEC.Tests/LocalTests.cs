@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using DORRATEC.Network;
 using DORRATEC.Threading;
 using DORRATEC.Unity;
 using UnityEngine;
@@ -54,6 +57,25 @@ namespace DORRATEC.Tests
 			myDispatcher.Process();
 			for (int i = 0; i < myRuns.Length; i += 2)
 				Assert.True(myRuns[i] == 1, "the kept action " + i + " ran " + myRuns[i] + " times");
+		}
+
+		[Fact]
+		public void SessionStoreKeepsWhatTwoThreadsAdd()
+		{
+			for (int myRound = 0; myRound < 200; myRound++)
+			{
+				SessionServer myServer = new SessionServer(32100, 32101, 1); // not started: the store grows while both add
+				using Barrier myStart = new Barrier(2);
+				Task.WaitAll(Task.Run(() => Add(0)), Task.Run(() => Add(1)));
+				void Add(byte theByte)
+				{
+					myStart.SignalAndWait();
+					for (int i = 0; i < 1000; i++)
+						myServer.AddData(new[] { theByte });
+				}
+				byte[] myData = myServer.GetCurrentData();
+				Assert.Equal(new[] { 1000, 1000 }, new[] { myData.Count(myByte => myByte == 0), myData.Count(myByte => myByte == 1) });
+			}
 		}
 
 		[Fact]
